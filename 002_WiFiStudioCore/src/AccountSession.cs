@@ -28,3 +28,6 @@ public record AccountSnapshot(
     /// </summary>
     public bool CanInspect => State == AccountState.SignedIn;
 }
+
+/// <summary>Where the account stands; only SignedIn unlocks.</summary>
+public enum AccountState { Unknown, SignedOut, SigningIn, SignedIn, NoInspect, OfflineExpired, NotEntitled, WrongEdition, Offline }

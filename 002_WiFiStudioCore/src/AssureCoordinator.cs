@@ -267,7 +267,7 @@ public sealed partial class AssureCoordinator : IDisposable
         try
         {
             var apiBase = SensorRules.ValidBase(state.Config.ApiBase)!;
-            http = (await api.EnvironmentAsync(apiBase, state.Config.Token!, payload, ct)).Http;
+            http = (await api.EnvironmentAsync(apiBase, state.Config.Token!, payload, ct)).Item1;
         }
         catch (HttpRequestException) { return; }
         catch (TaskCanceledException) { return; }
@@ -409,7 +409,7 @@ public sealed partial class AssureCoordinator : IDisposable
             try
             {
                 var apiBase = SensorRules.ValidBase(state.Config.ApiBase)!;
-                http = (await api.IngestAsync(apiBase, state.Config.Token!, body, ct)).Http;
+                http = (await api.IngestAsync(apiBase, state.Config.Token!, body, ct)).Item1;
             }
             catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
             { Backoff(now); return "Upload unavailable. Sample saved for retry."; }
@@ -447,7 +447,7 @@ public sealed partial class AssureCoordinator : IDisposable
         state.Queue.RemoveAll(q => times.Contains(q.Sample.Timestamp));
     }
 
-    private static SensorStatus DeviceStatus(SensorLink link, string? gateway)
+    internal static SensorStatus DeviceStatus(SensorLink link, string? gateway)
     {
         // The interface is reported as null only when there is no interface id and no association.
         var status = new SensorStatus { AgentVersion = "win-1.1.5", Interface = string.IsNullOrEmpty(link.InterfaceId) && !link.Associated ? null : "Wi-Fi" };

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -42,6 +44,90 @@ namespace WiFiStudio.Core
 
         /// <summary>What the radio is linked to and running at now, without scanning.</summary>
         LinkSample Sample();
+
+        /// <summary>False while Windows withholds Wi-Fi details for want of location access.</summary>
+        bool LocationAuthorised { get; }
+    }
+
+    /// <summary>Where the signed-in session is kept between runs.</summary>
+    public interface ISessionStore
+    {
+        AccountSession? Load();
+        void Save(AccountSession session);
+        void Delete();
+    }
+
+    /// <summary>One request to the account service.</summary>
+    public interface IAccountTransport
+    {
+        Task<AccountResponse> RequestAsync(string path, string method, object? body, string? bearer, int timeoutSeconds, CancellationToken ct);
+    }
+
+    /// <summary>The default gateway of an interface, as text, or null.</summary>
+    public interface IGatewayFinder
+    {
+        string? Find(string interfaceId);
+    }
+
+    /// <summary>A run of echo requests to one target.</summary>
+    public interface IPingSampler
+    {
+        Task<PingLeg> PingAsync(string target, int count, int intervalMs, int timeoutMs, string interfaceId, CancellationToken ct);
+    }
+
+    /// <summary>The link measurement the local server hands to web pages.</summary>
+    public interface IMeasureEngine
+    {
+        string AppVersion { get; }
+        bool LocationAuthorised { get; }
+        bool IsBusy { get; }
+        Task<MeasureResult> MeasureAsync(int dwellMs, string requestId, CancellationToken ct);
+    }
+
+    /// <summary>The sensor's view of the Wi-Fi link now.</summary>
+    public interface ISensorLinkSource
+    {
+        SensorLink Read();
+    }
+
+    /// <summary>The sensor's probes over the Wi-Fi line.</summary>
+    public interface ISensorProbes
+    {
+        bool HasWifiIpv4(string interfaceId);
+        string? WifiGateway(string interfaceId);
+        Task<PingLeg> PingAsync(string target, string interfaceId, int count, CancellationToken ct);
+        Task<DnsReading> DnsAsync(string interfaceId, IReadOnlyList<string> dnsNames, long timestampMs,
+            long lastPublicAt, int publicIntervalMinutes, CancellationToken ct);
+        Task<IReadOnlyList<HttpAttempt>> LoadAsync(IReadOnlyList<SensorTarget> targets, string interfaceId, CancellationToken ct);
+        Task<SensorSpeed?> SpeedAsync(string interfaceId, long now, CancellationToken ct);
+    }
+
+    /// <summary>A nearby-network scan for the sensor; Reason is null when it worked.</summary>
+    public interface INeighbourScanner
+    {
+        Task<NeighbourScan> ScanAsync(CancellationToken ct);
+    }
+
+    /// <summary>Where the sensor's config, queue and roams are kept.</summary>
+    public interface ISensorStore
+    {
+        SensorState Load();
+        void Save(SensorState state);
+    }
+
+    /// <summary>The sensor's side of the radio lease.</summary>
+    public interface IRadioGate
+    {
+        bool Measuring { get; }
+        bool TryAcquire();
+        void Release();
+    }
+
+    /// <summary>One UDP socket for a DNS question and its reply.</summary>
+    public interface IDnsSocket : IDisposable
+    {
+        void Send(byte[] packet, IPEndPoint destination);
+        bool Receive(int timeoutMs, out byte[] payload, out IPAddress? source);
     }
 
     /// <summary>

@@ -265,6 +265,27 @@ public static class SensorRules
         }
     }
 
+    /// <summary>
+    /// A 200 pending environment request read as strictly as a pair response: a valid request id
+    /// and its two unix-ms times. Anything else returns null.
+    /// </summary>
+    public static PendingRequest? ParsePending(string body)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(body);
+            var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object) return null;
+            var id = root.GetProperty("request_id").GetString();
+            if (!ValidRequest(id)) return null;
+            return new PendingRequest(id!, root.GetProperty("requested_at").GetInt64(), root.GetProperty("expires_at").GetInt64());
+        }
+        catch (Exception ex) when (ex is JsonException or KeyNotFoundException or InvalidOperationException or FormatException)
+        {
+            return null;
+        }
+    }
+
     /// <summary>A heartbeat response's target set; anything unreadable is no promise at all.</summary>
     public static List<SensorTarget> ParseTargets(string body)
     {
