@@ -15,7 +15,7 @@ public sealed class WlanNeighbourScanner : INeighbourScanner
     {
         try
         {
-            WlanScan result = await wlan.ScanAsync(waitForCompletion: true, ct);
+            WlanScan result = await wlan.ScanAsync(trigger: true, ct);
             if (!result.LocationAuthorised) return new NeighbourScan("location_denied", []);
             if (!result.Supported)
             {
