@@ -497,7 +497,7 @@ public partial class App : Application
                 assure.LogFolder = AppLog.Folder;
             });
             if (account is not null)
-                account.Changed += _ => _ = Dispatcher.BeginInvoke(RefreshMenu);
+                account.Changed += _ => Dispatcher.BeginInvoke(RefreshMenu);
             if (assure is not null)
                 assure.Notice += text => _ = Dispatcher.BeginInvoke(() =>
                     tray?.ShowBalloonTip(4000, "Wi-Fi Studio", text, ToolTipIcon.Info));
@@ -641,8 +641,8 @@ public partial class App : Application
 
         menu.Items.Add(new ToolStripSeparator());
         AddSensor(menu);
-        Item("Open Inspect", () => OpenSignedIn("inspect", Editions.Current.WebInspectUrl));
-        Item("Open Survey", () => OpenSignedIn("survey", Editions.Current.WebSurveyUrl));
+        Item("Open Inspect", () => OpenSignedIn("inspect", ProductInfo.InspectUrl));
+        Item("Open Survey", () => OpenSignedIn("survey", ProductInfo.SurveyUrl));
         Item("Create a free account…", () => Open("https://weltavan.netlify.app/inspect-download/?src=windows-app"));
         Item("Open Location settings…", () => Open("ms-settings:privacy-location"));
         var autostart = Item("Start at sign-in", ToggleAutostart);
