@@ -221,19 +221,23 @@ public partial class App : Application
 
     private bool AcquireMutex()
     {
+        EventWaitHandle? show = null;
         try
         {
-            // The show event is created before the mutex is tested. That way the listener thread,
-            // which polls this field, has a handle to wait on even in the instance that ends up
-            // owning the app.
-            showEvent = new EventWaitHandle(false, EventResetMode.AutoReset, ShowEventName);
-            mutex = new Mutex(false, MutexName);
+            // The show event is created before the mutex is tested, so a second launch that finds
+            // the mutex taken can open it. Only the owner hands it to the listener thread, which
+            // polls the field: a second launch waiting on the same auto-reset event could take its
+            // own signal.
+            show = new EventWaitHandle(false, EventResetMode.AutoReset, ShowEventName);
+            mutex = new Mutex(false, MutexName, out var createdNew);
             try
             {
-                // WaitOne(0) never blocks: it either takes the mutex at once or reports that
-                // another process holds it.
-                if (mutex.WaitOne(0))
+                // WaitOne(0) never blocks. It runs on a pool thread, and a mutex taken there is
+                // abandoned once that thread retires, so whether this launch created the name is
+                // what tells it that no other instance holds it.
+                if (createdNew && mutex.WaitOne(0))
                 {
+                    showEvent = show;
                     AppLog.Write("single instance acquired");
                     return true;
                 }
@@ -241,14 +245,17 @@ public partial class App : Application
             catch (AbandonedMutexException)
             {
                 // The previous process died without releasing it. We now own it.
+                showEvent = show;
                 AppLog.Write("single instance was abandoned; taking over");
                 return true;
             }
+            show.Dispose();
             AppLog.Write("another instance is running");
             return false;
         }
         catch (Exception ex)
         {
+            showEvent = show;
             AppLog.Write("single-instance check failed; continuing", ex);
             return true; // fail open rather than refusing to start at all
         }
@@ -394,8 +401,9 @@ public partial class App : Application
                 sensorTimer.Tick += async (_, _) => await SensorTickAsync();
                 sensorTimer.Start();
 
-                // Ready is latched once, here. A failure recorded earlier in startup leaves the
-                // menu showing that failure instead of the account state.
+                // Ready is latched here, or later by AdoptWlan when a late radio clears its timeout.
+                // A failure recorded earlier in startup leaves the menu showing that failure
+                // instead of the account state.
                 ready = failure is null;
                 RefreshMenu();
                 ApplyStatus();
@@ -456,8 +464,12 @@ public partial class App : Application
         wlan = client;
         // Only the WLAN timeout message is cleared once the radio arrives. A failure from any
         // other step stays on show.
+        // Startup has latched ready once the sensor timer exists, so the late radio sets it here.
         if (failure is not null && failure.StartsWith("Wi-Fi is taking too long", StringComparison.Ordinal))
+        {
             failure = null;
+            if (sensorTimer is not null) ready = true;
+        }
         AppLog.Write("wlan handle ready");
         EnsureLocation();
         RefreshMenu();
@@ -498,6 +510,8 @@ public partial class App : Application
             });
             if (account is not null)
                 account.Changed += _ => Dispatcher.BeginInvoke(RefreshMenu);
+            // A Sign in clicked before the account existed left a note that now no longer holds.
+            if (account is not null && failure == "Sign-in is still starting.") failure = null;
             if (assure is not null)
                 assure.Notice += text => _ = Dispatcher.BeginInvoke(() =>
                     tray?.ShowBalloonTip(4000, "Wi-Fi Studio", text, ToolTipIcon.Info));
