@@ -204,6 +204,8 @@ public sealed partial class AssureCoordinator : IDisposable
         finally { radio.Release(); }
         lastRadioScanAt = now;
         lastRadioReason = scan.Reason;
+        // A failed scan drops the cache, so a reply within 20 s sends this failure's reason.
+        if (scan.Reason != null) cachedScan = null;
         if (scan.Reason == "location_denied")
         { Notify("Turn on Location services and Let desktop apps access your location so Wi-Fi Studio can read nearby networks"); return -1; }
         if (scan.Reason != null) { Notify("Wi-Fi scan failed. Try again."); return -1; }
@@ -244,6 +246,8 @@ public sealed partial class AssureCoordinator : IDisposable
         finally { radio.Release(); }
         lastRadioScanAt = now;
         lastRadioReason = scan.Reason;
+        // A failed scan drops the cache, so a reply within 20 s sends this failure's reason.
+        if (scan.Reason != null) cachedScan = null;
         EnvPayload payload;
         if (scan.Reason != null)
             payload = EnvBuilder.Failure(scan.Reason, requestId, now);

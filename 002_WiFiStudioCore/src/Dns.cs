@@ -466,7 +466,8 @@ namespace WiFiStudio.Core
                 try { udp.Client.IOControl(unchecked((int)0x9800000C), new byte[4], null); }
                 catch (SocketException) { }
             IPAddress any = bind ?? (family == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any);
-            udp.Client.Bind(new IPEndPoint(any, 0));
+            try { udp.Client.Bind(new IPEndPoint(any, 0)); }
+            catch { udp.Dispose(); throw; }
         }
         public void Send(byte[] packet, IPEndPoint destination) => udp.Send(packet, destination);
         public bool Receive(int timeoutMs, out byte[] payload, out IPAddress? source)

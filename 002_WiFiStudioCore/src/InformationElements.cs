@@ -200,7 +200,7 @@ public static class InformationElements
                                 d.CenterChannel = bw == 3 && ccSeg1 != 0 ? ccSeg1 : ccSeg0;
                             }
                             break;
-                        case 106: // EHT element (802.11be / Wi-Fi 7) — spatial streams
+                        case 108: // EHT Capabilities (802.11be / Wi-Fi 7) — spatial streams
                             if (body.Length < 12) break;
                             eht = true;
                             int mcsStart = 12;
@@ -212,7 +212,7 @@ public static class InformationElements
                                 maxStreams = Math.Max(maxStreams, body[i] & 0x0F);
                             if (maxStreams > 0) d.Streams = maxStreams;
                             break;
-                        case 109: // EHT element (802.11be / Wi-Fi 7) — channel width up to 320 MHz
+                        case 106: // EHT Operation (802.11be / Wi-Fi 7) — channel width up to 320 MHz
                             if (body.Length < 6) break;
                             eht = true;
                             if ((body[1] & 0x01) != 0 && body.Length >= 9)

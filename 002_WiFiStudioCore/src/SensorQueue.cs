@@ -66,7 +66,7 @@ public sealed class RoamTracker
     public RoamEvent? ObserveScan(IEnumerable<string> neighbourBssids, SensorLink link, long now)
     {
         if (!link.Associated || !SensorRules.ValidBssid(link.Bssid)) return null;
-        if (bssid == null || Same(bssid, link.Bssid)) { Remember(link); associated = true; return null; }
+        if (bssid == null || !associated || Same(bssid, link.Bssid)) { Remember(link); associated = true; return null; }
         // A BSSID change seen during a scan only counts as a roam if the previous AP still appears
         // among the neighbours.
         if (!neighbourBssids.Any(n => Same(n, bssid))) return null;

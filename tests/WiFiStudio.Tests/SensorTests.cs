@@ -10,6 +10,7 @@ public sealed class Sensor
     public TestLinks Links { get; } = new();
     public TestClock Clock { get; } = new();
     public MemorySensorStore Store { get; } = new();
+    public TestScanner Scanner { get; } = new();
     public Handler Http { get; }
     public AssureCoordinator Coordinator { get; }
     public int IngestStatus { get; set; } = 200;
@@ -27,7 +28,7 @@ public sealed class Sensor
             "/monitor/logs/pending" => LogsPending,
             _ => (200, "{}"),
         });
-        Coordinator = new AssureCoordinator(Links, new TestProbes(), new TestScanner(), new AssureClient(Http), Store,
+        Coordinator = new AssureCoordinator(Links, new TestProbes(), Scanner, new AssureClient(Http), Store,
             new LeaseRadioGate(new RadioLease()), Clock, Shared.Vendors);
     }
 
@@ -121,6 +122,24 @@ public class SensorTests
 
         Assert.Equal("Found 2 networks", Assert.Single(sensor.Coordinator.Notices));
         Assert.NotNull(sensor.Coordinator.View.LastScanAt);
+    }
+
+    [Fact]
+    public async Task ARequestAfterAFailedScanGetsTheFailureNotTheOldNetworks()
+    {
+        var sensor = await Sensor.PairedAsync();
+        await sensor.Coordinator.ScanNearbyAsync(default);
+        sensor.Clock.Advance(25_000);
+        sensor.Scanner.Reason = "timeout";
+        Assert.Equal(-1, await sensor.Coordinator.ScanNearbyAsync(default));
+        sensor.Clock.Advance(5_000);
+        sensor.EnvironmentPending = (200, $$"""{"request_id":"{{Sensor.RequestId}}","requested_at":1,"expires_at":2}""");
+
+        await sensor.Coordinator.PollAsync(default);
+
+        var envelope = sensor.To("/monitor/environment").Single().Text;
+        Assert.Contains("\"reason\":\"timeout\"", envelope);
+        Assert.DoesNotContain("\"bssid\"", envelope);
     }
 
     [Fact]

@@ -57,8 +57,9 @@ public sealed class TestLinks : ISensorLinkSource
 
 public sealed class TestScanner : INeighbourScanner
 {
+    public string? Reason { get; set; }
     public Task<NeighbourScan> ScanAsync(CancellationToken ct) =>
-        Task.FromResult(new NeighbourScan(null, FakeWlanClient.FromFixture("Fixtures/scan.json").Results.Networks));
+        Task.FromResult(Reason == null ? new NeighbourScan(null, FakeWlanClient.FromFixture("Fixtures/scan.json").Results.Networks) : new NeighbourScan(Reason, []));
 }
 
 public sealed class TestProbes : ISensorProbes
