@@ -462,9 +462,9 @@ public partial class App : Application
         }
         radioApi.Inner = client;
         wlan = client;
-        // Only the WLAN timeout message is cleared once the radio arrives. A failure from any
-        // other step stays on show.
-        // Startup has latched ready once the sensor timer exists, so the late radio sets it here.
+        // Only the WLAN timeout message is cleared once the radio arrives; a failure from any
+        // other step stays on show. Startup has latched ready once the sensor timer exists, so a
+        // late radio sets it here.
         if (failure is not null && failure.StartsWith("Wi-Fi is taking too long", StringComparison.Ordinal))
         {
             failure = null;

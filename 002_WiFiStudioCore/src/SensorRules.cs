@@ -269,7 +269,11 @@ public static class SensorRules
     /// A 200 pending environment request read as strictly as a pair response: a valid request id
     /// and its two unix-ms times. Anything else returns null.
     /// </summary>
-    public static PendingRequest? ParsePending(string body)
+    public static PendingRequest? ParsePending(string body) => ParseRequest(body, (id, root) =>
+        new PendingRequest(id, root.GetProperty("requested_at").GetInt64(), root.GetProperty("expires_at").GetInt64()));
+
+    /// <summary>A JSON object with a valid request id, handed with the object to make; anything else is null.</summary>
+    internal static T? ParseRequest<T>(string body, Func<string, JsonElement, T> make) where T : class
     {
         try
         {
@@ -278,7 +282,7 @@ public static class SensorRules
             if (root.ValueKind != JsonValueKind.Object) return null;
             var id = root.GetProperty("request_id").GetString();
             if (!ValidRequest(id)) return null;
-            return new PendingRequest(id!, root.GetProperty("requested_at").GetInt64(), root.GetProperty("expires_at").GetInt64());
+            return make(id!, root);
         }
         catch (Exception ex) when (ex is JsonException or KeyNotFoundException or InvalidOperationException or FormatException)
         {
