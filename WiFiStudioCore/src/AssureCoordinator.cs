@@ -79,8 +79,8 @@ public sealed partial class AssureCoordinator : IDisposable
         if (apiBase == null) return "The Assure address must be an HTTPS origin.";
 
         var link = links.Read();
-        var supplier = link.Associated && probes.HasWifiIpv4(link.InterfaceId) ? probes.WifiGateway(link.InterfaceId) : null;
-        var status = DeviceStatus(link, supplier);
+        var gateway = link.Associated && probes.HasWifiIpv4(link.InterfaceId) ? probes.WifiGateway(link.InterfaceId) : null;
+        var status = DeviceStatus(link, gateway);
         var (http, body) = await api.PairAsync(apiBase, code, status, ct);
         if (http != 201)
             return SensorRules.ErrorText(body) ?? "Pairing failed.";
@@ -180,9 +180,8 @@ public sealed partial class AssureCoordinator : IDisposable
 
         // A zero or negative interval turns unprompted scans off; a pending request still runs
         // below.
-        var oldEnough = state.Config.AllowRemoteScans && state.Config.ScanIntervalMinutes > 0 &&
-                        (state.Config.LastEnvScanAt == null || now - state.Config.LastEnvScanAt >= state.Config.ScanIntervalMinutes * 60_000L);
-        var due = oldEnough;
+        var due = state.Config.AllowRemoteScans && state.Config.ScanIntervalMinutes > 0 &&
+                  (state.Config.LastEnvScanAt == null || now - state.Config.LastEnvScanAt >= state.Config.ScanIntervalMinutes * 60_000L);
         // A pending request always triggers an upload even when the interval hasn't elapsed.
         if (pending == null && !due) return;
         await UploadEnvironmentAsync(pending?.Id, now, ct);
