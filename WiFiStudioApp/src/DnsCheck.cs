@@ -43,8 +43,8 @@ internal static class DnsCheck
         // Passing zero as the reference when --public is given replaces the instant as the second
         // time argument.
         var reference = Flag("--public") ? 0 : instant;
-        var live = Value("--interface") ?? WifiDns.ActiveInterfaceId();
-        return new WindowsSensorProbes(new WindowsPingSampler()).DnsAsync(live, names, instant, reference, 5, CancellationToken.None).GetAwaiter().GetResult();
+        var interfaceId = Value("--interface") ?? WifiDns.ActiveInterfaceId();
+        return new WindowsSensorProbes(new WindowsPingSampler()).DnsAsync(interfaceId, names, instant, reference, 5, CancellationToken.None).GetAwaiter().GetResult();
     }
 
     private static IReadOnlyList<string>? Names(string? raw)

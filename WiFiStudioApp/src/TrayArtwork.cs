@@ -118,8 +118,8 @@ internal static class TrayArtwork
         var centerX = size / 2f;
         var centerY = size * 0.64f;
         // Smaller icons draw two arcs instead of three to stay legible.
-        var radiusMax = size < 24 ? 2 : 3;
-        for (var i = 0; i < radiusMax; i++)
+        var arcCount = size < 24 ? 2 : 3;
+        for (var i = 0; i < arcCount; i++)
         {
             // Arc radii grow by 13% of the size; at 32 px they are 4.8, 8.96 and 13.12.
             var radius = size * (0.15f + i * 0.13f);

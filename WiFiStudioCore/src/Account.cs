@@ -240,9 +240,9 @@ public sealed class AccountManager : IDisposable
                 else if(state=="expired"){EndPending("That sign-in link has expired. Send a new one.","expired");return;}
                 else if(state=="approved")
                 {
-                    var otp=Json.Text(parsed!.Json,"session_token");var email=Json.Text(parsed.Json,"email");var exp=AccountPolicy.ParseDate(Json.Text(parsed.Json,"expires_at"));
-                    if(string.IsNullOrEmpty(otp)||email==null||exp==null){EndPending(NetworkError,"invalid_response");return;}
-                    var created=new AccountSession(otp,exp.Value,email,null,false,null,null,null);
+                    var tokenText=Json.Text(parsed!.Json,"session_token");var email=Json.Text(parsed.Json,"email");var exp=AccountPolicy.ParseDate(Json.Text(parsed.Json,"expires_at"));
+                    if(string.IsNullOrEmpty(tokenText)||email==null||exp==null){EndPending(NetworkError,"invalid_response");return;}
+                    var created=new AccountSession(tokenText,exp.Value,email,null,false,null,null,null);
                     // StopPending here bumps generation, so this loop ends after the check below.
                     try{store.Save(created);session=created;StopPending();logger.Write("signin","approved",200);Emit(new("approved",null,null,null,null));succeeded=true;}
                     catch{EndPending(NetworkError,"store_error");return;}

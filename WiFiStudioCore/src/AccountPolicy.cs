@@ -27,8 +27,8 @@ public static class AccountPolicy
             return new AccountSnapshot(AccountState.Unknown);
         // Allows 10 minutes of clock skew for a verification stamped slightly in the future;
         // anything further ahead, or missing, counts as unverified.
-        var serverOrderOk = s.LastVerifiedAt is { } v && now - v >= TimeSpan.FromMinutes(-10) && now - v <= TimeSpan.FromDays(OfflineGraceDays);
-        var usable = s.ExpiresAt > now && serverOrderOk;
+        var verifiedRecently = s.LastVerifiedAt is { } v && now - v >= TimeSpan.FromMinutes(-10) && now - v <= TimeSpan.FromDays(OfflineGraceDays);
+        var usable = s.ExpiresAt > now && verifiedRecently;
         // A usable session without the Inspect flag maps to NoInspect, so its note points at the
         // account rather than at connecting.
         return new AccountSnapshot(usable ? (s.Inspect ? AccountState.SignedIn : AccountState.NoInspect) : AccountState.OfflineExpired, s.Email, s.Plan, Offline: true, s.LastVerifiedAt, SessionExists: true);

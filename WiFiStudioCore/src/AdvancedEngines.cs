@@ -64,7 +64,7 @@ public sealed class MeasureEngine : IMeasureEngine
             // than after it.
             var localTask = localEndpoint is null ? Task.FromResult<PingLeg?>(null) : Leg(localEndpoint);
             var cloudflareTask = Leg("1.1.1.1");
-            var googleTask = Leg("9.9.9.9");
+            var quad9Task = Leg("9.9.9.9");
             var samples = new List<LinkSample> { first };
             for (var offset = 1000; offset < dwellMs; offset += 1000)
             {
@@ -79,7 +79,7 @@ public sealed class MeasureEngine : IMeasureEngine
             // multiple of 1000 ms.
             await clock.DelayAsync((int)Math.Max(0, start + dwellMs - clock.Milliseconds), ct);
             var ended = clock.Now;
-            await Task.WhenAll(localTask, cloudflareTask, googleTask).WaitAsync(deadline.Token);
+            await Task.WhenAll(localTask, cloudflareTask, quad9Task).WaitAsync(deadline.Token);
             var link = samples.Where(s => s.Associated && s.Interface is not null).ToArray();
             // Only negative RSSI values count as readings; zero or positive values are discarded.
             var rssi = link.Where(s => s.Rssi is < 0).Select(s => s.Rssi!.Value).ToArray();
@@ -87,18 +87,18 @@ public sealed class MeasureEngine : IMeasureEngine
             // Link details such as rate, channel and band come from the last associated sample,
             // not an aggregate.
             var summary = link[^1];
-            var up = LocationAuthorised;
+            var locationAuthorised = LocationAuthorised;
             // SSID and BSSIDs are only reported when location access is granted; otherwise they
             // stay null or empty.
-            var ssid = up ? link.Select(s => s.Ssid).LastOrDefault(s => s is not null) : null;
-            var bssids = up ? link.Select(s => s.Bssid?.ToLowerInvariant()).Where(s => s is not null && Regex.IsMatch(s, "\\A[0-9a-f]{2}(:[0-9a-f]{2}){5}\\z")).Select(s => s!).ToArray() : [];
+            var ssid = locationAuthorised ? link.Select(s => s.Ssid).LastOrDefault(s => s is not null) : null;
+            var bssids = locationAuthorised ? link.Select(s => s.Bssid?.ToLowerInvariant()).Where(s => s is not null && Regex.IsMatch(s, "\\A[0-9a-f]{2}(:[0-9a-f]{2}){5}\\z")).Select(s => s!).ToArray() : [];
             var uniqueBssids = bssids.Distinct().ToArray();
             // observedAt is the window midpoint; roamed is true when more than one distinct BSSID
             // was seen.
             var snapshot = Json.Obj(("supported", true), ("status", "complete"), ("sessionId", requestId), ("device", Json.Obj(("id", deviceId), ("name", "Wi-Fi Studio for Windows"), ("kind", "survey-computer"))), ("interface", summary.Interface), ("ssid", ssid), ("bssid", bssids.LastOrDefault()), ("observedAt", FormatTime(started + (ended - started) / 2)), ("window", Json.Obj(("startedAt", FormatTime(started)), ("endedAt", FormatTime(ended)))), ("speedtest", null), ("quality", Json.Obj(("roamed", uniqueBssids.Length > 1))));
             if (localTask.Result is not null) snapshot["local"] = localTask.Result.Encode();
             // The public target with the better result is the one reported as "internet".
-            var internet = PingLeg.Better(cloudflareTask.Result, googleTask.Result);
+            var internet = PingLeg.Better(cloudflareTask.Result, quad9Task.Result);
             if (internet is not null) snapshot["internet"] = internet.Encode();
             var linkPayload = Json.Obj(("samples", rssi.Length), ("rssi", Json.Obj(("mean", PingLeg.Round(rssi.Average(), 1)), ("min", rssi.Min()), ("max", rssi.Max()), ("spreadDb", rssi.Max() - rssi.Min()))),
                 ("noiseDbm", null), ("txRateMbps", summary.TxRateMbps is > 0 and var tx && double.IsFinite(tx) ? tx : null), ("channel", summary.Channel is > 0 ? summary.Channel : null), ("band", summary.Band is "2.4" or "5" or "6" ? summary.Band : null), ("channelWidthMhz", summary.ChannelWidthMhz is > 0 ? summary.ChannelWidthMhz : null), ("phy", summary.Phy), ("ssid", ssid), ("bssidsSeen", uniqueBssids));
@@ -179,13 +179,13 @@ public static class ScanPayloadBuilder
             if (!Regex.IsMatch(bssid, "\\A[0-9a-f]{2}(:[0-9a-f]{2}){5}\\z") || !seen.Add(bssid) || network.Rssi >= 0) continue;
             var (channel, band) = Frequency.Decode(network.FrequencyMhz);
             var beacon = InformationElements.Parse(network.InformationElements, channel, band);
-            var hiddenSsid = string.IsNullOrEmpty(network.Ssid) ? null : network.Ssid;
+            var ssid = string.IsNullOrEmpty(network.Ssid) ? null : network.Ssid;
             // Values parsed from the beacon take precedence over what the driver reports for the
             // radio.
             var phy = beacon.Phy ?? network.Phy;
             var security = beacon.Security ?? network.Security;
             networks.Add(Json.Obj(
-                ("ssid", hiddenSsid), ("hidden", hiddenSsid is null), ("bssid", bssid), ("rssi", network.Rssi), ("rssiDerived", false),
+                ("ssid", ssid), ("hidden", ssid is null), ("bssid", bssid), ("rssi", network.Rssi), ("rssiDerived", false),
                 ("channel", channel), ("band", band), ("current", bssid == link?.Bssid?.ToLowerInvariant()), ("phy", phy), ("phyDetails", phy is null ? null : beacon.Phy is null ? "Radio advertises " + phy + "." : "Beacon advertises " + phy + " for this radio."),
                 ("security", security), ("securityDetails", security is null ? null : beacon.Security is null ? "Radio advertises " + security + "." : "Beacon advertises " + security + " for this radio."),
                 ("minBasicRateMbps", beacon.MinBasicRateMbps), ("basicRatesMbps", beacon.BasicRatesMbps),

@@ -409,14 +409,14 @@ namespace WiFiStudio.Core
 
         private static List<string> Normalise(IEnumerable<string>? raw)
         {
-            var out2 = new List<string>();
-            if (raw == null) return out2;
+            var normalised = new List<string>();
+            if (raw == null) return normalised;
             foreach (var candidate in raw)
             {
                 var canon = Canonical(candidate);
-                if (canon != null && !out2.Contains(canon)) out2.Add(canon);
+                if (canon != null && !normalised.Contains(canon)) normalised.Add(canon);
             }
-            return out2;
+            return normalised;
         }
 
         public static bool TryParseIp(string? raw, out IPAddress address)

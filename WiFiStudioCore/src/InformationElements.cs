@@ -14,8 +14,8 @@ public static class InformationElements
         var d = new BeaconDetails { Channel = primary };
         bool ht = false, vht = false, he = false, eht = false;
         int? htMcs = null, vhtMcs = null, heMcs = null;
-        bool wide = false, sgi = false;
-        bool sgi160 = false, sgi80p = false;
+        bool sgi20 = false, sgi40 = false;
+        bool sgi160 = false, sgi80 = false;
 
         int offset = 0;
         // Each element is one ID byte, one length byte, then that many body bytes; a truncated
@@ -87,8 +87,8 @@ public static class InformationElements
                             // The index is reduced to 0..7 so it indexes HtBase; for example MCS
                             // 15 becomes 7 at 2 streams.
                             htMcs = htMaxMcs % 8; // MCS index within one stream
-                            wide = (U16(body) & (1 << 5)) != 0;   // short GI 20 MHz
-                            sgi = (U16(body) & (1 << 6)) != 0;    // short GI 40 MHz
+                            sgi20 = (U16(body) & (1 << 5)) != 0;  // short GI 20 MHz
+                            sgi40 = (U16(body) & (1 << 6)) != 0;  // short GI 40 MHz
                         }
                     }
                     break;
@@ -130,7 +130,7 @@ public static class InformationElements
                         {
                             d.Streams = streams;
                             vhtMcs = vm;
-                            sgi80p = (U32(body) & (1u << 5)) != 0;  // SGI 80 MHz
+                            sgi80 = (U32(body) & (1u << 5)) != 0;   // SGI 80 MHz
                             sgi160 = (U32(body) & (1u << 6)) != 0;  // SGI 160 MHz
                         }
                     }
@@ -181,19 +181,19 @@ public static class InformationElements
                         case 36: // HE Operation (802.11ax / Wi-Fi 6)
                             if (body.Length < 7) break;
                             he = true;
-                            int mcsBits = body[1] | body[2] << 8 | body[3] << 16;
+                            int parameters = body[1] | body[2] << 8 | body[3] << 16;
                             // The offset counts from the extension-ID byte, which is part of the
                             // body here.
-                            int eightyOffset = 7;  // after ext-id byte, parameters, BSS colour and basic MCS set
-                            if ((mcsBits & (1 << 14)) != 0) eightyOffset += 3;   // VHT operation info present
-                            if ((mcsBits & (1 << 15)) != 0) eightyOffset += 1;   // co-hosted BSS indicator present
+                            int sixGhzOffset = 7;  // after ext-id byte, parameters, BSS colour and basic MCS set
+                            if ((parameters & (1 << 14)) != 0) sixGhzOffset += 3;   // VHT operation info present
+                            if ((parameters & (1 << 15)) != 0) sixGhzOffset += 1;   // co-hosted BSS indicator present
                             // Optional fields shift the 6 GHz info, so both presence bits must be
                             // added before reading it.
-                            if ((mcsBits & (1 << 17)) != 0 && body.Length >= eightyOffset + 5)  // 6 GHz operation info
+                            if ((parameters & (1 << 17)) != 0 && body.Length >= sixGhzOffset + 5)  // 6 GHz operation info
                             {
-                                d.Channel = body[eightyOffset];
-                                int bw = body[eightyOffset + 1] & 0x03;
-                                int ccSeg0 = body[eightyOffset + 2], ccSeg1 = body[eightyOffset + 3];
+                                d.Channel = body[sixGhzOffset];
+                                int bw = body[sixGhzOffset + 1] & 0x03;
+                                int ccSeg0 = body[sixGhzOffset + 2], ccSeg1 = body[sixGhzOffset + 3];
                                 // Width code 3 covers both 160 and 80+80, and ccSeg1 is the 160
                                 // MHz centre when present.
                                 d.ChannelWidthMhz = bw == 0 ? 20 : bw == 1 ? 40 : bw == 2 ? 80 : 160;
@@ -252,8 +252,8 @@ public static class InformationElements
             // picks the 40 or 20 MHz short-GI bit).
             double? rate = eht ? HeRate(13, n, w)
                          : he && heMcs is int hm ? HeRate(hm, n, w)
-                         : vht && vhtMcs is int vm ? VhtRate(vm, n, w, w == 160 ? sgi160 : sgi80p)
-                         : ht && htMcs is int mcs ? HtRate(mcs, n, w == 40, w == 40 ? sgi : wide)
+                         : vht && vhtMcs is int vm ? VhtRate(vm, n, w, w == 160 ? sgi160 : sgi80)
+                         : ht && htMcs is int mcs ? HtRate(mcs, n, w == 40, w == 40 ? sgi40 : sgi20)
                          : null;
             d.MaxRateMbps = rate is null ? null : Math.Round(rate.Value, 1, MidpointRounding.AwayFromZero);
         }
@@ -311,18 +311,17 @@ public static class InformationElements
         // Only RSN version 1 is parsed; the group cipher fills offsets 2..5.
         if (b.Length < 8 || U16(b) != 1) return;
         int offset = 6;
-        int ngroups = U16(b.Slice(offset)); offset += 2;
+        int pairwiseCount = U16(b.Slice(offset)); offset += 2;
         // The count check against the remaining bytes keeps the later multiply and slice inside
         // the span, even for a large count from the air.
-        if (ngroups > (b.Length - offset) / 4) return;
-        offset += ngroups * 4;
+        if (pairwiseCount > (b.Length - offset) / 4) return;
+        offset += pairwiseCount * 4;
         if (offset + 2 > b.Length) return;
-        int npairs = U16(b.Slice(offset)); offset += 2;
-        if (npairs > (b.Length - offset) / 4) return;
+        int akmCount = U16(b.Slice(offset)); offset += 2;
+        if (akmCount > (b.Length - offset) / 4) return;
         bool psk = false, sae = false, owe = false, ent = false, eap256 = false;
-        // Suites outside the 00-0F-AC OUI are skipped; the loop walks AKM suites despite the
-        // variable names.
-        for (int i = 0; i < npairs; i++, offset += 4)
+        // AKM suites outside the 00-0F-AC OUI are skipped.
+        for (int i = 0; i < akmCount; i++, offset += 4)
         {
             if (b[offset] != 0x00 || b[offset + 1] != 0x0F || b[offset + 2] != 0xAC) continue;
             switch (b[offset + 3])

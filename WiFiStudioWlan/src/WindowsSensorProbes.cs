@@ -45,8 +45,8 @@ public sealed class WindowsSensorProbes : ISensorProbes
         {
             try
             {
-                var names = WifiDns.Read(interfaceId);
-                var servers = DnsMeasure.OrderResolvers(names.Item1, names.Item2);
+                var resolvers = WifiDns.Read(interfaceId);
+                var servers = DnsMeasure.OrderResolvers(resolvers.Supplied, resolvers.Configured);
                 var state = new DnsPublicState { LastAt = lastPublicAt };
                 var reading = DnsMeasure.Measure(
                     dnsNames, timestampMs, publicIntervalMinutes, state,
