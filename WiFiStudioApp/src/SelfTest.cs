@@ -68,9 +68,9 @@ internal static class SelfTest
         var lease = new RadioLease();
         using var wlan = new FakeWlanClient();
         // A fake WLAN client lets the server start without touching the real Wi-Fi radio.
-        var scans = new ScanService(wlan, gate, lease, new SystemClock(), new VendorLookup((System.IO.Stream?)null));
+        var scans = new ScanService(wlan, gate, lease, new SystemClock(), new VendorLookup());
         var engine = new MeasureEngine(wlan, new WiFiGatewayFinder(), new WindowsPingSampler(), new SystemClock(), "selftest", lease);
-        await using var server = await WiFiStudio.Server.LocalServer.StartAsync(scans, gate, engine, lease, 7099);
+        await using var server = await LocalServer.StartAsync(scans, gate, engine, lease, 7099);
         AppLog.Write($"selftest server on {server.Port}");
         try
         {

@@ -121,15 +121,15 @@ namespace WiFiStudio.Core
         /// "10" as a string does not count as an int.
         /// </summary>
         private static string String(JsonObject o, string key) => o[key] is JsonValue v && v.TryGetValue<string>(out var s) ? s : null;
-        private static bool? Bool(JsonObject o, string key) => o[key] is JsonValue v && v.TryGetValue<bool>(out var b) ? b : (bool?)null;
-        private static int? Int(JsonObject o, string key) => o[key] is JsonValue v && v.TryGetValue<int>(out var i) ? i : (int?)null;
+        private static bool? Bool(JsonObject o, string key) => o[key] is JsonValue v && v.TryGetValue<bool>(out var b) ? b : null;
+        private static int? Int(JsonObject o, string key) => o[key] is JsonValue v && v.TryGetValue<int>(out var i) ? i : null;
         private static long? Long(JsonObject o, string key)
         {
             // A JSON null, object or array gives null.
             if (!(o[key] is JsonValue v)) return null;
             if (v.TryGetValue<long>(out var l)) return l;
             // Falls back to int for values held as int; one read as neither still gives null.
-            return v.TryGetValue<int>(out var i) ? i : (long?)null;
+            return v.TryGetValue<int>(out var i) ? i : null;
         }
     }
 }

@@ -82,9 +82,9 @@ public static class EnvBuilder
                 ? beacon.ChannelWidthMhz : null;
             // Utilisation is rounded half away from zero, so 49.5 becomes 50, and it is then
             // limited to 0–100.
-            var util = beacon.ChannelUtilPct is { } u ? (int?)Math.Round(u, MidpointRounding.AwayFromZero) : (int?)null;
+            var util = beacon.ChannelUtilPct is { } u ? (int?)Math.Round(u, MidpointRounding.AwayFromZero) : null;
             if (util is < 0 or > 100) util = null;
-            var clients = beacon.Clients is { } cl && cl is >= 0 and < 100000 ? beacon.Clients : (int?)null;
+            var clients = beacon.Clients is { } cl && cl is >= 0 and < 100000 ? beacon.Clients : null;
             var ssid = string.IsNullOrEmpty(b.Ssid) ? "" : b.Ssid.Length <= 64 ? b.Ssid : b.Ssid[..64];
             nets.Add(new EnvNetwork(
                 ssid, bssid,

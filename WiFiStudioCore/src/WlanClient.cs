@@ -66,7 +66,7 @@ namespace WiFiStudio.Core
         /// </summary>
         public static bool MeasureOriginAllowed(string? origin) =>
             ScanOriginAllowed(origin) ||
-            (origin != null && System.Text.RegularExpressions.Regex.IsMatch(origin,
+            (origin != null && Regex.IsMatch(origin,
                 @"\Ahttps://[0-9a-f]{24}--radio-check\.example\z", Culture));
     }
 
