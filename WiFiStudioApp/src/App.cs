@@ -335,7 +335,7 @@ public partial class App : Application
         tray = new NotifyIcon
         {
             Icon = TrayArtwork.Create(),
-            Text = "Wi-Fi Studio for Windows",
+            Text = ProductInfo.Name,
             Visible = true,
             ContextMenuStrip = new ContextMenuStrip()
         };
@@ -930,7 +930,7 @@ public partial class App : Application
         {
             MessageBox.Show(
                 $"Wi-Fi Studio hit a problem ({source}).\n\n{ex.Message}\n\nThe log is here:\n{AppLog.CurrentFile}",
-                "Wi-Fi Studio for Windows", MessageBoxButton.OK, MessageBoxImage.Error);
+                ProductInfo.Name, MessageBoxButton.OK, MessageBoxImage.Error);
         }
         catch { /* the log is the floor */ }
     }

@@ -26,7 +26,7 @@ internal static class SelfTest
             tray = new System.Windows.Forms.NotifyIcon
             {
                 Icon = icon,
-                Text = "Wi-Fi Studio for Windows",
+                Text = ProductInfo.Name,
                 Visible = true
             };
             AppLog.Write("selftest tray created");

@@ -76,7 +76,7 @@ public sealed class AccountManager : IDisposable
     public async Task LoadAsync()
     {
         // The six-hour timer is created once; later loads reuse it.
-        lock(sync){periodic??=new(_=>CheckAgainAsync(),null,TimeSpan.FromHours(6),TimeSpan.FromHours(6));
+        lock(sync){periodic??=new(_=>CheckAgainAsync(),null,TimeSpan.FromHours(AccountPolicy.CheckIntervalHours),TimeSpan.FromHours(AccountPolicy.CheckIntervalHours));
         try
         {
             session=store.Load();
@@ -182,7 +182,7 @@ public sealed class AccountManager : IDisposable
             StopPending();g=generation;lastEmail=email;Publish(new(AccountState.SigningIn,null,null,false,null,false));
         }
         AccountResponse? start=null;
-        try{start=await transport.RequestAsync("/app/auth/start","POST",Json.Obj(("email",email),("client","windows"),("client_version","1.1.5")),null,15,lifetime.Token);}
+        try{start=await transport.RequestAsync("/app/auth/start","POST",Json.Obj(("email",email),("client",ProductInfo.Client),("client_version",ProductInfo.Version)),null,15,lifetime.Token);}
         catch{}
         lock(sync)
         {

@@ -31,6 +31,6 @@ public sealed class AccountGate
     {
         AccountState.NoInspect => "This Wi-Fi Studio account doesn't include Inspect. Create a free account from the Wi-Fi Studio menu.",
         AccountState.OfflineExpired => "Connect to the internet so Wi-Fi Studio can confirm your account.",
-        _ => "Sign in to Wi-Fi Studio for Windows to use Inspect: click the Wi-Fi Studio icon in the system tray and choose Sign in…",
+        _ => ProductInfo.SignInNote,
     };
 }

@@ -24,7 +24,7 @@ public sealed class MeasureEngine : IMeasureEngine
         this.radio = radio;
     }
 
-    public string AppVersion => "1.1.5";
+    public string AppVersion => ProductInfo.Version;
     public bool LocationAuthorised => wlan.LocationAuthorised;
     public bool IsBusy => radio.Measuring;
 
@@ -95,7 +95,7 @@ public sealed class MeasureEngine : IMeasureEngine
             var uniqueBssids = bssids.Distinct().ToArray();
             // observedAt is the window midpoint; roamed is true when more than one distinct BSSID
             // was seen.
-            var snapshot = Json.Obj(("supported", true), ("status", "complete"), ("sessionId", requestId), ("device", Json.Obj(("id", deviceId), ("name", "Wi-Fi Studio for Windows"), ("kind", "survey-computer"))), ("interface", summary.Interface), ("ssid", ssid), ("bssid", bssids.LastOrDefault()), ("observedAt", FormatTime(started + (ended - started) / 2)), ("window", Json.Obj(("startedAt", FormatTime(started)), ("endedAt", FormatTime(ended)))), ("speedtest", null), ("quality", Json.Obj(("roamed", uniqueBssids.Length > 1))));
+            var snapshot = Json.Obj(("supported", true), ("status", "complete"), ("sessionId", requestId), ("device", Json.Obj(("id", deviceId), ("name", ProductInfo.Name), ("kind", "survey-computer"))), ("interface", summary.Interface), ("ssid", ssid), ("bssid", bssids.LastOrDefault()), ("observedAt", FormatTime(started + (ended - started) / 2)), ("window", Json.Obj(("startedAt", FormatTime(started)), ("endedAt", FormatTime(ended)))), ("speedtest", null), ("quality", Json.Obj(("roamed", uniqueBssids.Length > 1))));
             if (localTask.Result is not null) snapshot["local"] = localTask.Result.Encode();
             // The public target with the better result is the one reported as "internet".
             var internet = PingLeg.Better(cloudflareTask.Result, quad9Task.Result);
@@ -166,7 +166,7 @@ public static class ScanPayloadBuilder
 
     public static Dictionary<string, object?> Build(WlanScan scan, LinkSample? link, DateTimeOffset started, int duration, bool triggered, VendorLookup vendors)
     {
-        if (!scan.LocationAuthorised) return Json.Obj(("supported", false), ("networks", Array.Empty<object?>()), ("note", "Wi-Fi scan failed. Check Location access in Settings > Privacy & security > Location: turn on Location services and Let desktop apps access your location, then try again."));
+        if (!scan.LocationAuthorised) return Json.Obj(("supported", false), ("networks", Array.Empty<object?>()), ("note", ProductInfo.LocationNote));
         if (!scan.Supported) return Json.Obj(("supported", false), ("networks", Array.Empty<object?>()), ("note", scan.Note ?? "No Wi-Fi interface is available."));
 
         var networks = new List<Dictionary<string, object?>>();

@@ -271,7 +271,7 @@ namespace WiFiStudio.Core
             Name = Pick(Names(names), timestampMs),
             Ok = false,
             ErrorKind = "other",
-            Error = "The DNS lookup failed",
+            Error = DnsText.Other,
         };
 
         public static DnsReading Measure(
@@ -330,7 +330,7 @@ namespace WiFiStudio.Core
         {
             options ??= new();
             if (string.IsNullOrWhiteSpace(server))
-                return DnsAnswer.Bad("other", "No DNS server is set on this PC");
+                return DnsAnswer.Bad("other", DnsText.NoServer);
             if (!TryParseIp(server, out var serverAddress))
                 return DnsAnswer.Bad("other", "DNS query could not start: the DNS server address could not be read");
 

@@ -192,7 +192,7 @@ public static class SensorRules
             var text = string.IsNullOrWhiteSpace(sample.DnsError) ? DnsText.Of(sample.DnsErrorKind) : sample.DnsError.Trim();
             sample.DnsError = DnsText.Clip(text); }
         // Whatever resolver the sample named, a public result is always attributed to 1.1.1.1.
-        if (sample.DnsPublicOk == null) { sample.DnsPublicMs = null; sample.DnsPublicResolver = null; } else sample.DnsPublicResolver = "1.1.1.1";
+        if (sample.DnsPublicOk == null) { sample.DnsPublicMs = null; sample.DnsPublicResolver = null; } else sample.DnsPublicResolver = DnsMeasure.PublicResolver;
     }
 
     private static WirePing? CleanLeg(WirePing? leg)
