@@ -3,7 +3,7 @@ using System.Threading;
 namespace WiFiStudio.Core;
 
 /// <summary>
-/// The shared unlock state (arch.md §2.4): the single per-process holder both apps ask, over the
+/// The shared unlock state: the single per-process holder both apps ask, over the
 /// platform-neutral AccountSnapshot — not an app-specific window state — so neither knows about
 /// the other.
 /// </summary>

@@ -15,7 +15,7 @@ public record AccountResponse(int Status, JsonElement Json)
         new(status, JsonSerializer.SerializeToElement(body, WiFiStudio.Core.Json.Options));
 }
 
-/// <summary>A log line: event + outcome + status, never a token, code, email, or body (logging.md).</summary>
+/// <summary>A log line: event + outcome + status, never a token, code, email, or body.</summary>
 public interface IAccountLogger
 {
     /// <summary>

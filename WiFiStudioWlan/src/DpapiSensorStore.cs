@@ -6,7 +6,7 @@ using System.Text.Json;
 using WiFiStudio.Core;
 
 /// <summary>The one sensor configuration and queue, read under the data-protection key
-/// measurement and upload both read from, written through that same key (02).</summary>
+/// measurement and upload both read from, written through that same key.</summary>
 public sealed class DpapiSensorStore : ISensorStore
 {
     private readonly string directory;

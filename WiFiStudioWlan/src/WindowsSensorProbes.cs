@@ -7,7 +7,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using WiFiStudio.Core;
 
-/// <summary>The delivery-test probes bound to the Wi-Fi line (04 §probes, decision 8): the
+/// <summary>The delivery-test probes bound to the Wi-Fi line: the
 /// ping, the name lookup and the download are sent out through the selected interface's
 /// own address, the gateway is read from the interface's own address rather than the
 /// system's idea of the connection, and every cache check is cut off after two seconds.</summary>
@@ -87,7 +87,7 @@ public sealed class WindowsSensorProbes : ISensorProbes
     {
         var handler = new SocketsHttpHandler { UseCookies = false, AllowAutoRedirect = true, ConnectTimeout = TimeSpan.FromSeconds(15) };
         // The download must leave through the adapter measuring it even where a virtual
-        // adapter would win the route (04 §probes): the socket binds the chosen interface's
+        // adapter would win the route: the socket binds the chosen interface's
         // own address before the connection starts.
         if (source is not null)
         {
